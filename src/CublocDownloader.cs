@@ -186,7 +186,8 @@ namespace Elvelio.Cubloc.Download
             Reset(deviceInfo);
 
             int index = 0;
-            uint totalImageSize = firmware.RuntimeSize + firmware.BootloaderSize;
+            // Counts what is sent: whole 256-byte runtime pages, then the bootloader.
+            uint totalImageSize = (firmware.RuntimeSize / 256 + 1) * 256 + firmware.BootloaderSize;
             uint imageIndex = 0;
             uint checksum = 0;
 
