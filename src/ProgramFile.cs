@@ -19,9 +19,9 @@ namespace Elvelio.Cubloc.Download
             IEnumerable<byte> rw = stream.ReadBytes(6);
             string src = rw.ToISO_8859_1String();
 
-            // Header form "CB" then a digit; a '3' as the third character means a 3-byte size
+            // Header form "CB" then '2' or '3'; a '3' as the third character means a 3-byte size
             // follows instead of 2.
-            if ((!src.StartsWith("CB")) && (src[2] != '2') && (src[2] != '3'))
+            if ((!src.StartsWith("CB")) || ((src[2] != '2') && (src[2] != '3')))
                 throw new FormatException("Data is not in the format expected");
 
             rw = stream.ReadBytes(2);

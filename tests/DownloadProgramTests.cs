@@ -104,12 +104,14 @@ namespace Elvelio.Cubloc.Download.Tests
         }
 
         [Fact]
-        public void ATruncatedFileIsRefusedBeforeTheModuleIsAsked()
+        public void AMalformedFileIsRefusedBeforeTheModuleIsAsked()
         {
             using (var module = new StandInModule("220", 'L'))
             {
                 byte[] file = ProgramFile("CB220").ToArray();
                 Assert.Throws<FormatException>(() => Download(module, new MemoryStream(file, 0, file.Length - 1)));
+                Assert.Throws<FormatException>(() => Download(module, ProgramFile("CB220", "CB4000")));
+                Assert.Throws<FormatException>(() => Download(module, ProgramFile("CB220", "XY2000")));
                 Assert.Empty(module.Commands);
             }
         }
