@@ -22,7 +22,7 @@ namespace Elvelio.Cubloc.Download
                                              Parity.None, 8,
                                              StopBits.One);
             // Single-byte encoding so command strings go out byte for byte.
-            port.Encoding = System.Text.Encoding.GetEncoding("ISO-8859-1");
+            port.Encoding = Encoding.GetEncoding("ISO-8859-1");
             port.Open();
 
             return new CublocDownloader(port);
@@ -89,17 +89,17 @@ namespace Elvelio.Cubloc.Download
             // Reply: 3-character model code, firmware version letter, then two little-endian
             // 16-bit values.
             IEnumerable<byte> received = _port.ReadBytes(8);
-            string sent = received.ToISO_8859_1String();
+            string reply = received.ToISO_8859_1String();
 
             Device device;
             // An unknown code leaves model null, which makes QueryDeviceInfo throw when building
             // the result.
-            if (Device.ByQueryCode.TryGetValue(sent.Substring(0, 3), out device))
+            if (Device.ByQueryCode.TryGetValue(reply.Substring(0, 3), out device))
             {
                 model = device.Model;
             }
 
-            firmwareVersion = sent.Substring(3, 1).ToCharArray()[0];
+            firmwareVersion = reply[3];
 
             byte[] bytes = received.Skip(4).Take(2).ToArray();
             xCode = BitConverter.ToUInt16(bytes, 0);
@@ -201,14 +201,14 @@ namespace Elvelio.Cubloc.Download
                 _port.DiscardInBuffer();
                 _port.WriteString("\x1BKOREAN");
 
-                byte[] rw = _port.ReadBytes(2).ToArray();
+                byte[] reply = _port.ReadBytes(2).ToArray();
                 // The first reply byte must be 0x4B before the size is sent.
-                if (rw[0] != 0x4B)
+                if (reply[0] != 0x4B)
                     throw new Exception("Invalid Response");
 
                 // Size is in 256-byte pages, always rounded up a page: 512 bytes gives 3 pages.
-                ushort progsize = Convert.ToUInt16(firmware.RuntimeSize / 256 + 1);
-                _port.Write(progsize);
+                ushort pageCount = Convert.ToUInt16(firmware.RuntimeSize / 256 + 1);
+                _port.Write(pageCount);
                 _port.ReadAByte();
                 _port.DiscardInBuffer();
 
@@ -216,21 +216,21 @@ namespace Elvelio.Cubloc.Download
                 byte[] runtime = firmware.Runtime.ToArray();
                 // Each page goes as eight 32-byte blocks, each acknowledged, then "P" closes the
                 // page.
-                for (int j = 0; j < progsize; j++)
+                for (int j = 0; j < pageCount; j++)
                 {
                     for (int i = 0; i < 8; i++)
                     {
-                        var hexin = new byte[32];
+                        var block = new byte[32];
                         for (int k = 0; k < 32; k++)
                         {
                             // Pages may read past RuntimeSize into the 0xFF fill of the 50000-byte
                             // buffer.
-                            hexin[k] = Convert.ToByte(runtime[index] ^ 0x32);
+                            block[k] = Convert.ToByte(runtime[index] ^ 0x32);
                             index++; 
                             imageIndex++;
-                            checksum += hexin[k];
+                            checksum += block[k];
                         }
-                        _port.Write(hexin);
+                        _port.Write(block);
                         _port.ReadAByte();
                         reportProgress.Call(Convert.ToUInt32((imageIndex * 100) / totalImageSize));
                     }
@@ -245,7 +245,7 @@ namespace Elvelio.Cubloc.Download
                 {
                     for (int x = 0; x < 256; x++)
                     {
-                        byte val = Convert.ToByte(bootloader[index] ^ 50);
+                        byte val = Convert.ToByte(bootloader[index] ^ 0x32);
                         _port.Write(val);
                         _port.ReadAByte();
                         index++;
@@ -301,12 +301,12 @@ namespace Elvelio.Cubloc.Download
             _port.ReadAByte();
 
             // Page count, always rounded up: 300 bytes gives 2 pages, 512 gives 3.
-            ushort shortsize = Convert.ToUInt16((program.Size / 256 + 1));
-            _port.Write(shortsize);
+            ushort pageCount = Convert.ToUInt16(program.Size / 256 + 1);
+            _port.Write(pageCount);
 
             uint bytesDownloaded = 0;
-            uint totalBytes = Convert.ToUInt32(shortsize * 256);
-            for (int index = 0; index < shortsize; index++)
+            uint totalBytes = Convert.ToUInt32(pageCount * 256);
+            for (int index = 0; index < pageCount; index++)
             {
                 _port.WriteString("X");
                 _port.ReadAByte();
@@ -327,9 +327,9 @@ namespace Elvelio.Cubloc.Download
             reportMessage.Call("Verifying Checksum");
             _port.WriteString("C");
             // The module replies with the 32-bit sum of what it received.
-            UInt32 cubsum = _port.ReadUInt();
-            if (cubsum != program.Checksum)
-                throw new ChecksumMismatchException(program.Checksum, cubsum);
+            UInt32 deviceChecksum = _port.ReadUInt();
+            if (deviceChecksum != program.Checksum)
+                throw new ChecksumMismatchException(program.Checksum, deviceChecksum);
 
             reportMessage.Call("Resetting Device");
             // Restarts the module so it runs the new program.
