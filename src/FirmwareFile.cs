@@ -25,27 +25,27 @@ namespace Elvelio.Cubloc.Download
             // IndexOutOfRange.
             byte[] firmwareRuntime = Enumerable.Repeat((byte)0xff, 50000).ToArray();
 
-            int numfirm;
+            int runtimeSize;
             int index = 0;
-            IEnumerable<byte> rw;
+            IEnumerable<byte> bytes;
 
             while (true)
             {
-                rw = stream.ReadBytes(4);
+                bytes = stream.ReadBytes(4);
                 // A second header byte above 0xFB ends the runtime records; that header is not
                 // used as an address.
-                if (rw.ElementAt(1) > 0xFB)
+                if (bytes.ElementAt(1) > 0xFB)
                     break;
 
-                index = BitConverter.ToUInt16(rw.Take(2).ToArray(), 0);
-                rw = stream.ReadBytes(2);
-                firmwareRuntime[index] = Convert.ToByte((Convert.ToInt32(rw.ElementAt(1)) ^ 0x51));
+                index = BitConverter.ToUInt16(bytes.Take(2).ToArray(), 0);
+                bytes = stream.ReadBytes(2);
+                firmwareRuntime[index] = Convert.ToByte(bytes.ElementAt(1) ^ 0x51);
             }
 
             // The size is one past the last address written, so records are expected in ascending
             // order.
-            numfirm = index + 1;
-            byte[] Firmware_Boot = Enumerable.Repeat((byte)0xff, 50000).ToArray();
+            runtimeSize = index + 1;
+            byte[] bootloader = Enumerable.Repeat((byte)0xff, 50000).ToArray();
 
             // Bootloader addresses are written at 64512 and up; subtracting it rebases them to 0.
             // The first pass starts at 0 because no header has been read yet.
@@ -53,14 +53,14 @@ namespace Elvelio.Cubloc.Download
             do
             {
                 index -= 64512;
-                rw = stream.ReadBytes(2);
-                Firmware_Boot[index] = Convert.ToByte((Convert.ToInt32(rw.ElementAt(1)) ^ 0x51));
-                rw = stream.ReadBytes(4);
-                index = BitConverter.ToUInt16(rw.Take(2).ToArray(), 0);
+                bytes = stream.ReadBytes(2);
+                bootloader[index] = Convert.ToByte(bytes.ElementAt(1) ^ 0x51);
+                bytes = stream.ReadBytes(4);
+                index = BitConverter.ToUInt16(bytes.Take(2).ToArray(), 0);
             }
             while (index != 0xFFFF);
 
-            return new FirmwareFile(firmwareRuntime, Convert.ToUInt32(numfirm), Firmware_Boot);
+            return new FirmwareFile(firmwareRuntime, Convert.ToUInt32(runtimeSize), bootloader);
         }
 
         private FirmwareFile(IEnumerable<byte> runtime, uint runtimeSize, IEnumerable<byte> bootloader)
