@@ -16,30 +16,30 @@ namespace Elvelio.Cubloc.Download
 
         public static ProgramFile Read(System.IO.Stream stream)
         {
-            IEnumerable<byte> rw = stream.ReadBytes(6);
-            string src = rw.ToISO_8859_1String();
+            IEnumerable<byte> bytes = stream.ReadBytes(6);
+            string header = bytes.ToISO_8859_1String();
 
             // Header form "CB" then '2' or '3'; a '3' as the third character means a 3-byte size
             // follows instead of 2.
-            if ((!src.StartsWith("CB")) || ((src[2] != '2') && (src[2] != '3')))
+            if ((!header.StartsWith("CB")) || ((header[2] != '2') && (header[2] != '3')))
                 throw new FormatException("Data is not in the format expected");
 
-            rw = stream.ReadBytes(2);
-            uint filesize = BitConverter.ToUInt16(rw.ToArray(), 0);
+            bytes = stream.ReadBytes(2);
+            uint filesize = BitConverter.ToUInt16(bytes.ToArray(), 0);
 
-            if (src[2] == '3')
+            if (header[2] == '3')
             {
-                rw = stream.ReadBytes(1);
+                bytes = stream.ReadBytes(1);
                 // The third byte is the high byte; for example 0x01 with 0x0010 gives 65552.
-                filesize = ((uint)rw.ElementAt(0) << 16) | filesize;
+                filesize = ((uint)bytes.ElementAt(0) << 16) | filesize;
             }
 
-            rw = stream.ReadBytes(6);
+            bytes = stream.ReadBytes(6);
             // The model name is padded to six characters with trailing spaces.
-            string dest = rw.ToISO_8859_1String().TrimEnd();
+            string model = bytes.ToISO_8859_1String().TrimEnd();
 
-            rw = stream.ReadBytes(Convert.ToInt32(filesize));
-            return new ProgramFile(dest, filesize, rw);
+            bytes = stream.ReadBytes(Convert.ToInt32(filesize));
+            return new ProgramFile(model, filesize, bytes);
         }
 
         private ProgramFile(string model, uint size, IEnumerable<byte> program) {
@@ -52,7 +52,7 @@ namespace Elvelio.Cubloc.Download
             uint checksum = 0;
             foreach (byte b in _program)
             {
-                checksum += Convert.ToUInt32(b);
+                checksum += b;
             }
             _checksum = checksum;
         }
