@@ -25,8 +25,8 @@ namespace Elvelio.Cubloc.Download
 
         public static uint ReadUInt(this SerialPort port)
         {
-            IEnumerable<byte> rw = port.ReadBytes(4);
-            return BitConverter.ToUInt32(rw.ToArray(), 0);
+            IEnumerable<byte> bytes = port.ReadBytes(4);
+            return BitConverter.ToUInt32(bytes.ToArray(), 0);
         }
 
         /// <summary>
@@ -47,9 +47,9 @@ namespace Elvelio.Cubloc.Download
             if (port.BytesToRead < length)
                 throw new TimeoutException("Timeout reading from serial port");
 
-            byte[] temp_buf = new byte[length];
-            port.Read(temp_buf, 0, temp_buf.Length);
-            ret.AddRange(temp_buf);
+            byte[] buffer = new byte[length];
+            port.Read(buffer, 0, buffer.Length);
+            ret.AddRange(buffer);
 
             return ret;
         }
